@@ -292,28 +292,25 @@ public sealed class Host : IDisposable
         Rect area = RectTransformUtility.ScreenRect(button.rectTransform, out scale);
         UnityEngine.InputSystem.Mouse.current.position.value = new Vector2(area.x + area.width / 2, area.y + area.height / 2);
         ButtonControl control = right ? UnityEngine.InputSystem.Mouse.current.rightButton : UnityEngine.InputSystem.Mouse.current.leftButton;
-        if (down != false)
-        {
-            control.target = true;
-            Frame();
-        }
-        if (down != true)
-        {
-            control.target = false;
-            Frame();
-        }
+        Press(held => control.target = held, down);
     }
 
     private void G(bool os, bool? down)
     {
+        Press(held => { if (os) StubSetKey(0x47, held ? 1 : 0); else Keyboard.current.gKey.target = held; }, down);
+    }
+
+    /// <summary>Holds (true), releases (false) or clicks (null) an input, a frame after each step.</summary>
+    private void Press(Action<bool> hold, bool? down)
+    {
         if (down != false)
         {
-            if (os) StubSetKey(0x47, 1); else Keyboard.current.gKey.target = true;
+            hold(true);
             Frame();
         }
         if (down != true)
         {
-            if (os) StubSetKey(0x47, 0); else Keyboard.current.gKey.target = false;
+            hold(false);
             Frame();
         }
     }
