@@ -37,10 +37,15 @@ public class JobTests
         return output.ToString();
     }
 
+    /// <summary>The printed lines that begin with start, in order.</summary>
+    private static string[] Lines(string output, string start)
+    {
+        return output.Split('\n').Where(l => l.StartsWith(start)).ToArray();
+    }
+
     private static string Last(string output, string start)
     {
-        string rest = output.Substring(output.LastIndexOf(start));
-        return rest.Substring(0, rest.IndexOf('\n'));
+        return Lines(output, start).Last();
     }
 
     [Fact]
@@ -69,7 +74,7 @@ public class JobTests
     {
         string output = Run(NewDirectory(), "scene menu", "frames 30", "gdown", "frames 40", "gup", "frames 5", "print",
             "unfocus", "g", "frames 40", "print", "focus", "g os", "frames 40", "print");
-        string[] panels = output.Split('\n').Where(l => l.StartsWith("Panel:")).ToArray();
+        string[] panels = Lines(output, "Panel:");
         Assert.StartsWith("Panel: active alpha 1.00", panels[0]);
         Assert.StartsWith("Panel: active alpha 1.00", panels[1]);
         Assert.StartsWith("Panel: inactive", panels[2]);
@@ -79,7 +84,7 @@ public class JobTests
     public void PanelUsesDefaultFontUntilGameStyleAppearsAndCloseButtonCloses()
     {
         string output = Run(NewDirectory(), "style off", "scene menu", "g", "frames 60", "print", "style on", "frames 200", "print", "click Close", "frames 60", "print");
-        string[] panels = output.Split('\n').Where(l => l.StartsWith("Panel:")).ToArray();
+        string[] panels = Lines(output, "Panel:");
         Assert.EndsWith("heading font LiberationSans SDF", panels[0]);
         Assert.EndsWith("heading font en_se_de_fr_it_es", panels[1]);
         Assert.StartsWith("Panel: inactive", panels[2]);
@@ -102,7 +107,7 @@ public class JobTests
     public void RightClickIsolatesAndRestoresAndPressReleasedElsewhereDoesNothing()
     {
         string output = Run(NewDirectory(), "scene level", "g", "frames 60", "rclick Show Bopl", "print", "rclick Show Bopl", "down Show water", "up Show Bopl", "print");
-        string[] water = output.Split('\n').Where(l => l.StartsWith("  Show water:")).ToArray();
+        string[] water = Lines(output, "  Show water:");
         Assert.Contains("check C83C3CFF", water[0]);
         Assert.Contains("check 28C828FF", water[1]);
         Assert.Contains("check 28C828FF", Last(output, "  Show abilities:"));
@@ -113,7 +118,7 @@ public class JobTests
     {
         string output = Run(NewDirectory(), "scene level", "start", "g", "frames 60", "click Show background", "frames 1", "print",
             "click Blue Screen", "click Show background", "click Blue Screen", "frames 1", "print", "click Blue Screen", "frames 1", "print");
-        string[] main = output.Split('\n').Where(l => l.StartsWith("Main Camera:")).ToArray();
+        string[] main = Lines(output, "Main Camera:");
         Assert.StartsWith("Main Camera: clear SolidColor 000000FF", main[0]);
         Assert.StartsWith("Main Camera: clear SolidColor 000000FF", main[1]);
         Assert.StartsWith("Main Camera: clear SolidColor 0000FFFF", main[2]);
@@ -148,7 +153,7 @@ public class JobTests
     public void HudReturnsWhenPausedOrKeyingOff()
     {
         string output = Run(NewDirectory(), "scene level", "start", "g", "frames 60", "click Green Screen", "pause", "frames 2", "print", "resume", "frames 2", "print", "click Green Screen", "frames 2", "print");
-        string[] hud = output.Split('\n').Where(l => l.StartsWith("HUD:")).ToArray();
+        string[] hud = Lines(output, "HUD:");
         Assert.Equal(new[] { "HUD: HUD on AbilityCanvas on WinnerTriangleCanvas on Results on", "HUD: HUD off AbilityCanvas off WinnerTriangleCanvas on Results on", "HUD: HUD on AbilityCanvas on WinnerTriangleCanvas on Results on" }, hud);
     }
 
@@ -156,7 +161,7 @@ public class JobTests
     public void SceneChangeKeepsModeAndMasksAndLeavesMenuAlone()
     {
         string output = Run(NewDirectory(), "scene level", "start", "g", "frames 60", "click Green Screen", "click Show water", "scene level", "frames 3", "print", "scene menu", "frames 3", "print");
-        string[] main = output.Split('\n').Where(l => l.StartsWith("Main Camera:")).ToArray();
+        string[] main = Lines(output, "Main Camera:");
         Assert.Contains("ReflectiveWater[WaterMaterial]; cover 00FF00FF", main[0]);
         Assert.Equal("Main Camera: clear SolidColor 000000FF; draws Logo[LogoMaterial]; cover none", main[1]);
         Assert.Contains("HUD: MenuCanvas on", output);
