@@ -1595,12 +1595,10 @@ namespace BoplYoutubeTools
                         }
                         if (capsule != null)
                         {
-                            Sprite style = capsule;
-                            buttons[row].sprite = style;
-                            fills[row].sprite = style;
-                            Image.Type slice = Image.Type.Sliced;
-                            buttons[row].type = slice;
-                            fills[row].type = slice;
+                            buttons[row].sprite = capsule;
+                            fills[row].sprite = capsule;
+                            buttons[row].type = Image.Type.Sliced;
+                            fills[row].type = Image.Type.Sliced;
                         }
                     }
                 }
