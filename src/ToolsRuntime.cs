@@ -604,13 +604,13 @@ namespace BoplYoutubeTools
         {
             if ((mode == KeyColour.Off) != (next == KeyColour.Off))
             {
-                int layers = visible;
+                int mask = visible;
                 int last = previous;
                 int selected = solo;
                 visible = otherVisible;
                 previous = otherPrevious;
                 solo = otherSolo;
-                otherVisible = layers;
+                otherVisible = mask;
                 otherPrevious = last;
                 otherSolo = selected;
             }
@@ -834,16 +834,16 @@ namespace BoplYoutubeTools
             // 20.
             for (Transform current = r.transform; current != null; current = current.parent)
             {
-                string name2 = current.name;
-                if (name2 == "LevelWater" || name2 == "WaterGradient" || name2 == "WaveEffects" || name2 == "ReflectiveWater")
+                string ancestor = current.name;
+                if (ancestor == "LevelWater" || ancestor == "WaterGradient" || ancestor == "WaveEffects" || ancestor == "ReflectiveWater")
                 {
                     return Water;
                 }
-                if (name2 == "Water" && layer == 20)
+                if (ancestor == "Water" && layer == 20)
                 {
                     return Background;
                 }
-                if (name2 == "Background" || name2 == "Background (1)" || name2 == "BG" || name2 == "Background_SNOW" || name2 == "SpaceBG" || name2 == "stars" || name2 == "stars2")
+                if (ancestor == "Background" || ancestor == "Background (1)" || ancestor == "BG" || ancestor == "Background_SNOW" || ancestor == "SpaceBG" || ancestor == "stars" || ancestor == "stars2")
                 {
                     return Background;
                 }
