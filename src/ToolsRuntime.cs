@@ -192,7 +192,7 @@ namespace BoplYoutubeTools
         private Camera savedCamera;
         private int savedMask;
         private Scene scannedLevel;
-        private SpriteRenderer keyMask;
+        private SpriteRenderer cover;
         private Sprite keyPixel;
         private Color savedColour;
         private CameraClearFlags savedClear;
@@ -325,9 +325,9 @@ namespace BoplYoutubeTools
             Camera.onPreCull -= BeforeCamera;
             Camera.onPostRender -= AfterCamera;
             Restore();
-            if (keyMask != null)
+            if (cover != null)
             {
-                Object.Destroy(keyMask.gameObject);
+                Object.Destroy(cover.gameObject);
             }
             if (keyPixel != null)
             {
@@ -1122,7 +1122,7 @@ namespace BoplYoutubeTools
         /// </summary>
         private void CoverRegion(Camera camera, float line, bool above, Color key)
         {
-            if (keyMask == null)
+            if (cover == null)
             {
                 GameObject host = new GameObject("BoplYoutubeTools Backdrop");
                 // The host is hidden, not saved, and moved out of the level scene, so
@@ -1130,8 +1130,8 @@ namespace BoplYoutubeTools
                 host.hideFlags = HideFlags.HideAndDontSave;
                 host.layer = 5;
                 Object.DontDestroyOnLoad(host);
-                keyMask = host.AddComponent<SpriteRenderer>();
-                keyMask.enabled = false;
+                cover = host.AddComponent<SpriteRenderer>();
+                cover.enabled = false;
                 Texture2D pixel = Texture2D.whiteTexture;
                 if (keyPixel == null)
                 {
@@ -1139,19 +1139,19 @@ namespace BoplYoutubeTools
                     // wide, so localScale gives its size in world units.
                     keyPixel = Sprite.Create(pixel, new Rect(0f, 0f, pixel.width, pixel.height), new Vector2(0.5f, 0.5f), pixel.width, 0u, SpriteMeshType.FullRect);
                 }
-                keyMask.sprite = keyPixel;
+                cover.sprite = keyPixel;
             }
             // Sorted just above the water surface, so the cover draws over the water and
             // everything sorted below it.
-            keyMask.sortingLayerID = waterSurface.sortingLayerID;
-            keyMask.sortingOrder = waterSurface.sortingOrder + 100;
-            keyMask.color = key;
+            cover.sortingLayerID = waterSurface.sortingLayerID;
+            cover.sortingOrder = waterSurface.sortingOrder + 100;
+            cover.color = key;
             Vector3 position = camera.transform.position;
             float width = camera.orthographicSize * (1f + camera.aspect) + 2f;
             float height = Mathf.Abs(position.y - line) + width;
-            keyMask.transform.position = new Vector3(position.x, line + (above ? 0.5f : -0.5f) * height, waterSurface.transform.position.z);
-            keyMask.transform.localScale = new Vector3(width * 2f, height, 1f);
-            keyMask.enabled = true;
+            cover.transform.position = new Vector3(position.x, line + (above ? 0.5f : -0.5f) * height, waterSurface.transform.position.z);
+            cover.transform.localScale = new Vector3(width * 2f, height, 1f);
+            cover.enabled = true;
         }
         /// <summary>
         /// Restores only the camera BeforeCamera altered; other cameras pass through unchanged.
@@ -1174,9 +1174,9 @@ namespace BoplYoutubeTools
                 savedCamera.clearFlags = savedClear;
                 savedCamera.backgroundColor = savedColour;
             }
-            if (keyMask != null && keyMask.enabled)
+            if (cover != null && cover.enabled)
             {
-                keyMask.enabled = false;
+                cover.enabled = false;
             }
             savedCamera = null;
             foreach (var pair in transferMaterials)
