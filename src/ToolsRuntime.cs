@@ -282,9 +282,6 @@ namespace BoplYoutubeTools
         /// button.
         /// </summary>
         private bool rightPress;
-        public ToolsRuntime()
-        {
-        }
         /// <summary>
         /// True when keying or when any layer is hidden. When false, Frame and BeforeCamera leave
         /// the scene untouched.
